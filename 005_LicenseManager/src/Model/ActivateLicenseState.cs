@@ -1,0 +1,19 @@
+namespace LicenseManager.Model
+{
+	public enum ActivateLicenseState
+	{
+		Start,
+
+		GettingRemoteContext,
+
+		GettingLicenseFromServer,
+
+		SettingRemoteUpdateFile,
+
+		SendingReceipt,
+
+		FinishedSuccessfull,
+
+		Error
+	}
+}

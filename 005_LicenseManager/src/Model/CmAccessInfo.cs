@@ -1,0 +1,15 @@
+namespace LicenseManager.Model
+{
+	public enum CMContainerType
+	{
+		Dongle,
+		ActivationCode
+	}
+
+	public enum CMAccessMode
+	{
+		NoUserLimit = 0x100,
+		Exclusive = 0x200,
+		StationShare = 0x300,
+	}
+}
