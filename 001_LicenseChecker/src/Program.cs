@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Security;
 using LicenseManager.Model;
+using LicenseManager.WIBU;
 
 namespace LicenseChecker
 {

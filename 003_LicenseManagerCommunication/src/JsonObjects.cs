@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Web.Script.Serialization;
+using LicenseManager.WIBU;
 
 namespace LicenseManager.Communication
 {
@@ -43,35 +44,7 @@ namespace LicenseManager.Communication
 
                 Communication.Gateway_1901.JsonUpdate getLicenses = null;
 
-                string cmActId = "";
-                switch (firmCode)
-                {
-                    case 101795:            // LS
-                        {
-                            cmActId = "";
-                            break;
-                        }
-                    case 5000668:          // online CmAct
-                        {
-                            cmActId = "0001";
-                            break;
-                        }
-                    case 6000143:          // offline CmAct
-                        {
-                            if (serial.StartsWith("3-"))
-                                cmActId = "1000";               // new 32 byte
-                            if (serial.StartsWith("130-"))
-                                cmActId = "2000";               // legacy 32 byte
-                            if (serial.StartsWith("131-"))
-                            {
-                                cmActId = "2000";               // legacy 320 byte -> refurbished
-                                context = Helper.InfoHelper.Base64Encode(context);
-                            }
-                            break;
-                        }
-                }
-
-
+                string cmActId = GetCmActId(firmCode, serial, ref context);
 
                 status = call.DoActivation(ticket, firmCode, serial, context, ticketLicenseIds, cmActId, ProxyUser, out getLicenses);
 
@@ -177,6 +150,41 @@ namespace LicenseManager.Communication
             }
 
             return status;
+        }
+
+        /// <summary>
+        /// CmActId of the container type that the firm code and the serial name (the context of a legacy 320 byte container is sent base64 encoded).
+        /// </summary>
+        internal static string GetCmActId(uint firmCode, string serial, ref string context)
+        {
+            string cmActId = "";
+            switch (firmCode)
+            {
+                case 101795:            // LS
+                    {
+                        cmActId = "";
+                        break;
+                    }
+                case 5000668:          // online CmAct
+                    {
+                        cmActId = "0001";
+                        break;
+                    }
+                case 6000143:          // offline CmAct
+                    {
+                        if (serial.StartsWith("3-"))
+                            cmActId = "1000";               // new 32 byte
+                        if (serial.StartsWith("130-"))
+                            cmActId = "2000";               // legacy 32 byte
+                        if (serial.StartsWith("131-"))
+                        {
+                            cmActId = "2000";               // legacy 320 byte -> refurbished
+                            context = Helper.InfoHelper.Base64Encode(context);
+                        }
+                        break;
+                    }
+            }
+            return cmActId;
         }
 
         private void traceError(string functionName, string errorMessage, string context)

@@ -5,6 +5,7 @@ using System.Net;
 using LicenseManager.Helper;
 using System.Diagnostics;
 using System.Web.Script.Serialization;
+using LicenseManager.WIBU;
 
 namespace LicenseManager.Communication
 {
@@ -52,7 +53,7 @@ namespace LicenseManager.Communication
             bool result = false;
             try
             {
-                result = Communication.Gateway_1901.omWebRequest.IsInternetAvailable(out ProxyRequired, makeNewRequest, user, password);
+                result = InfoHelper.IsInternetAviable(out ProxyRequired, makeNewRequest, user, password);
             }
             catch (Exception ex)
             {

@@ -15,6 +15,8 @@ namespace LicenseManager.Helper
     {
         #region consts and fields
         private const string INTERNET_TEST_ADRESS = "http://203.0.113.10";
+        private const string SERVER_URI = "https://lc.codemeter.com/YOUR_FIRM_CODE/";
+        private const string CONFIGURATION_KEY = "HKEY_LOCAL_MACHINE\\SOFTWARE\\JALBETRA\\common\\Configuration";
         private const string APP_NAME = "LicenseManager";
         private const string SERVICEPACK_VALUENAME = "ServicePack";
         private static bool? isAdmin;
@@ -147,6 +149,34 @@ namespace LicenseManager.Helper
             }
         }
 
+        /// <summary>
+        /// Base address of the license gateway (setting "ServerURI").
+        /// </summary>
+        public static string GetServerURI
+        {
+            get { return GetConfigurationValue("ServerURI", SERVER_URI) as string; }
+        }
+
+        public static bool IsVerboseLoggingEnabled
+        {
+            get { return IsConfigurationFlagSet("VerboseLogging"); }
+        }
+
+        public static bool IsUserModeEnabled
+        {
+            get { return IsConfigurationFlagSet("UserMode"); }
+        }
+
+        public static bool IsFileBasedUpdateEnabled
+        {
+            get { return IsConfigurationFlagSet("FileBasedUpdate"); }
+        }
+
+        public static bool IsRemoteProgrammingEnabled
+        {
+            get { return IsConfigurationFlagSet("RemoteProgramming"); }
+        }
+
         public static bool IsInternetAviable(out bool ProxyRequired, bool makeNewRequest, string user, string password)
         {
             Stopwatch sw = Stopwatch.StartNew();
@@ -169,7 +199,7 @@ namespace LicenseManager.Helper
 
             try
             {
-                HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(INTERNET_TEST_ADRESS);
+                HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(GetConfigurationValue("InternetTestAdress", INTERNET_TEST_ADRESS) as string);
                 req.Method = "GET";
                 req.ContentType = "text/xml";
                 req.ContentLength = 0;
@@ -239,6 +269,32 @@ namespace LicenseManager.Helper
         #endregion
 
         #region Other Helpers
+        private static object GetConfigurationValue(string valueName, object defaultValue)
+        {
+            try
+            {
+                return Registry.GetValue(CONFIGURATION_KEY, valueName, defaultValue) ?? defaultValue;
+            }
+            catch (Exception ex)
+            {
+                Trace.TraceError(string.Format("InfoHelper.GetConfigurationValue({0}) - Exception", valueName));
+                TraceHelper.TraceException(ex);
+            }
+
+            return defaultValue;
+        }
+
+        private static bool IsConfigurationFlagSet(string valueName)
+        {
+            object value = GetConfigurationValue(valueName, 0);
+            return value is int && (int)value == 1;
+        }
+
+        public static string Base64Encode(string plainText)
+        {
+            return Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(plainText));
+        }
+
         public static string GetTmpDir()
         {
             // if the key is not present, then the default value is C:\Users\Public\Documents\JALBETRA\

@@ -7,6 +7,7 @@ using System.Net;
 using System.Threading.Tasks;
 using LicenseManager.Communication;
 using LicenseManager.Helper;
+using LicenseManager.WIBU;
 
 namespace LicenseManager.Model
 {
@@ -82,7 +83,7 @@ namespace LicenseManager.Model
                         }
                     }
 
-                    if (result == JsonReturnType.Success)
+                    if (result == JsonReturnType.Ok)
                     {
                         IsValid = true;
                     }

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using CodeMeter;
 using LicenseManager.Helper;
+using LicenseManager.WIBU;
 
 namespace LicenseManager.Model
 {

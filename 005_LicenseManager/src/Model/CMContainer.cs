@@ -82,6 +82,7 @@ namespace LicenseManager.Model
         // For all other dongles this will be the same as name.
         public string InternalName { get; protected set; }
         public string Name { get; protected set; }
+        public CMContainerType ContainerType { get; protected set; }
 
         public NetworkCredential ProxyUser
         {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using CodeMeter;
+using LicenseManager.WIBU;
 
 namespace LicenseManager.Model
 {
@@ -94,7 +95,7 @@ namespace LicenseManager.Model
 
         internal CmBoxInfo BoxInfo { get; set; }
 
-        public string ServerName { get; private set; }
+        public string ServerName { get; protected set; }
 
         public override bool IsRemote()
         {

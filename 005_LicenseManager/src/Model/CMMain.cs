@@ -6,7 +6,7 @@ using LicenseManager.Helper;
 using Microsoft.Win32;
 using System.Diagnostics;
 using System.Net;
-using LicenseManager.ContainerManagement.CodeMeter;
+using LicenseManager.WIBU;
 using System.ServiceProcess;
 using System.Threading.Tasks;
 using System.Runtime.CompilerServices;

@@ -11,7 +11,5 @@ namespace LicenseManager.Model
             ContainerType = CMContainerType.ServerDongle;
             Name = string.Format("{0} ({1})", serverName, this.Name);
         }
-
-        public string ServerName { get; set; }
     }
 }

@@ -3,7 +3,8 @@ namespace LicenseManager.Model
 	public enum CMContainerType
 	{
 		Dongle,
-		ActivationCode
+		ActivationCode,
+		ServerDongle
 	}
 
 	public enum CMAccessMode

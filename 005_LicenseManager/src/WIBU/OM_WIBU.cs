@@ -5,7 +5,11 @@ using System.Text;
 using LicenseManager.Model;
 using System.Diagnostics;
 using System.Net;
+using System.ComponentModel;
+using System.IO;
 using CodeMeter;
+using LicenseManager.Communication;
+using Gateway_1901 = LicenseManager.Communication.Gateway_1901;
 
 using LicenseManager.Helper;
 
@@ -37,6 +41,28 @@ namespace LicenseManager.WIBU
 		private const uint CtrlProductCodeName = 1024;
 		private const uint CtrlLicenseeToCompany = 65600;
 
+		/// <summary>
+		/// Raised at each step of ActivateLicense and ReturnLicense, the UserState names the step (ActivateLicenseState).
+		/// </summary>
+		static public event ProgressChangedEventHandler ProgressChanged;
+
+		private static void raiseProgressChanged(ActivateLicenseState state)
+		{
+			ProgressChanged?.Invoke(null, new ProgressChangedEventArgs(0, state));
+		}
+
+		static public bool IsInternetAvailable(out bool proxyRequired)
+		{
+			return IsInternetAvailable(out proxyRequired, false, null, null);
+		}
+
+		/// <summary>
+		/// Checks the internet connection, the gateway version is recorded by omWebRequest.
+		/// </summary>
+		static public bool IsInternetAvailable(out bool proxyRequired, bool makeNewRequest, string user, string password)
+		{
+			return omWebRequest.IsInternetAvailable(out proxyRequired, makeNewRequest, user, password);
+		}
 
 		/// <summary>
         /// Searches connected Dongles and returns a list with all founded dongles.
@@ -129,7 +155,18 @@ namespace LicenseManager.WIBU
             try
             {
                 CmGetBoxContentsOption getBoxContentsOption = BoxContentsLicenses;
-                var boxEntries = api.CmGetBoxContents2(sessionMCBox, getBoxContentsOption, dongle.FirmCode, dongle.BoxInfo);
+                List<CmBoxEntry2> boxEntries = new List<CmBoxEntry2>();
+                List<uint> availableFirmCodes = new List<uint>();
+                foreach (uint firmCode in CMContainer.OM_FirmCodes)
+                {
+                    CmBoxEntry2[] firmCodeEntries = api.CmGetBoxContents2(sessionMCBox, getBoxContentsOption, firmCode, dongle.BoxInfo);
+                    if (firmCodeEntries != null && firmCodeEntries.Length > 0)
+                    {
+                        availableFirmCodes.Add(firmCode);
+                        boxEntries.AddRange(firmCodeEntries);
+                    }
+                }
+                dongle.AvailableFirmCodes = availableFirmCodes;
                 foreach (CmBoxEntry2 boxEntry in boxEntries)
                 {
                     if (boxEntry.ProductCode != 0)
@@ -160,7 +197,7 @@ namespace LicenseManager.WIBU
                             if (boxEntry2 != null)
                             {
                                 // Period
-                                asset.MaintenancePeriod = ConvertFromcmTime(boxEntry2.MaintenancePeriodEnd);
+                                asset.MaintenancePeriod = ConvertFromCmTime(boxEntry2.MaintenancePeriodEnd);
                             }
                             bool foundName = false;
                             if (userData != null)
@@ -246,42 +283,45 @@ namespace LicenseManager.WIBU
 
 				if (dongle is CMServerDongle) //active machine is server with licensing data
 				{
-					Stopwatch watch2 = Stopwatch.StartNew();
-					CmAccess2 ac2 = new CmAccess2();
-					ac2.Ctrl |= CtrlNoUserLimit;
-					ac2.FirmCode = dongle.FirmCode;
-					ac2.Servername = ((CMServerDongle)dongle).ServerName;
-					HCMSysEntry sessionNetinfo = api.CmAccess2(AccessLan, ac2);
-
-
-					// get netInfo about connected stations
-					CmNetInfoUserExt[] netInfos = api.CmGetInfo(sessionNetinfo, InfoNetInfoUserExt) as CmNetInfoUserExt[];
-					if (netInfos != null)
+					foreach (uint firmCode in dongle.AvailableFirmCodes)
 					{
-						foreach (CmNetInfoUserExt netInfo in netInfos)
-						{
-							//					C_Share					+			NoShare
-							if (netInfo.AccessMode == 0x00000200 || netInfo.AccessMode == 0x00000300) //netInfo case 1
-							{
-								// collect license entries for netInfo
-								// own product code and own product item refernce
+						Stopwatch watch2 = Stopwatch.StartNew();
+						CmAccess2 ac2 = new CmAccess2();
+						ac2.Ctrl |= CtrlNoUserLimit;
+						ac2.FirmCode = firmCode;
+						ac2.Servername = ((CMServerDongle)dongle).ServerName;
+						HCMSysEntry sessionNetinfo = api.CmAccess2(AccessLan, ac2);
 
-								var licenseForNetinfo = dongle.Assets.Where(asset => asset.ProductItemRef == netInfo.ProductItemRef && asset.ProductCode == netInfo.ProductCode);
-								// netInfo for server without licensing -> therefore not good
-								if (licenseForNetinfo.Count() == 1)
+
+						// get netInfo about connected stations
+						CmNetInfoUserExt[] netInfos = api.CmGetInfo(sessionNetinfo, InfoNetInfoUserExt) as CmNetInfoUserExt[];
+						if (netInfos != null)
+						{
+							foreach (CmNetInfoUserExt netInfo in netInfos)
+							{
+								//					C_Share					+			NoShare
+								if (netInfo.AccessMode == 0x00000200 || netInfo.AccessMode == 0x00000300) //netInfo case 1
 								{
-									CMAsset license = licenseForNetinfo.First();
-									CMClientAccessInfo cai = new CMClientAccessInfo(netInfo);
-									// add netInfo to licenseEntry only if no doubled entry with same IP
-									if (cai.Mode != CMAccessMode.StationShare || !license.ClientAccessInfos.Any((x => ((x.Mode == CMAccessMode.StationShare) && (x.ClientAdress == cai.ClientAdress)))))
-										license.ClientAccessInfos.Add(cai);
+									// collect license entries for netInfo
+									// own product code and own product item refernce
+
+									var licenseForNetinfo = dongle.Assets.Where(asset => asset.ProductItemRef == netInfo.ProductItemRef && asset.ProductCode == netInfo.ProductCode);
+									// netInfo for server without licensing -> therefore not good
+									if (licenseForNetinfo.Count() == 1)
+									{
+										CMAsset license = licenseForNetinfo.First();
+										CMClientAccessInfo cai = new CMClientAccessInfo(netInfo);
+										// add netInfo to licenseEntry only if no doubled entry with same IP
+										if (cai.Mode != CMAccessMode.StationShare || !license.ClientAccessInfos.Any((x => ((x.Mode == CMAccessMode.StationShare) && (x.ClientAdress == cai.ClientAdress)))))
+											license.ClientAccessInfos.Add(cai);
+									}
 								}
 							}
 						}
+						api.CmRelease(sessionNetinfo);
+						watch2.Stop();
+						Trace.WriteLine(String.Format("OM_WIBU.GetDongleInfo({0}) Get ClientAccesses finished after {1}ms", dongle.Name, watch2.ElapsedMilliseconds));
 					}
-					api.CmRelease(sessionNetinfo);
-					watch2.Stop();
-					Trace.WriteLine(String.Format("OM_WIBU.GetDongleInfo({0}) Get ClientAccesses finished after {1}ms", dongle.Name, watch2.ElapsedMilliseconds));
 				}
 			}
 			catch (Exception e)
@@ -321,20 +361,23 @@ namespace LicenseManager.WIBU
             try
             {
 				Stopwatch watch = Stopwatch.StartNew();
-				JsonGetTicketInformation jsonTicketInfo = null;
-				JsonReturnType returnCode = JsonCall.GetTicketInformation(activationCode.Name, URL_server, out jsonTicketInfo, ProxyUser);
+				Gateway_1901.JsonTicketInformation jsonTicketInfo = null;
+				JsonReturnType returnCode = new Gateway_1901.GatewayCall(InfoHelper.GetServerURI).GetTicketInformation(activationCode.Name, ProxyUser, out jsonTicketInfo);
 				activationCode.JsonTicketInformation = jsonTicketInfo;
                 
                 watch.Stop();
-                if (returnCode == JsonReturnType.Success)
+                if (returnCode == JsonReturnType.Ok)
                 {
-                    activationCode.IsBlocked = jsonTicketInfo.Result.tempBlocked;
+                    activationCode.IsBlocked = jsonTicketInfo.Result.tickets.Any(ticket => ticket.tempBlocked);
 
                     List<CMProductLicense> licenses = new List<CMProductLicense>();
-                    foreach (JsonGetTicketInformation.JsonGetTicketInformationResult.JsonTicketLicense jsonLicense in jsonTicketInfo.Result.ticketLicense)
+                    foreach (Gateway_1901.JsonTicket ticket in jsonTicketInfo.Result.tickets)
                     {
-                        CMProductLicense license = new CMProductLicense(jsonLicense);
-                        licenses.Add(license);
+                        foreach (Gateway_1901.JsonLicense jsonLicense in ticket.licenses)
+                        {
+                            CMProductLicense license = new CMProductLicense(jsonLicense, jsonTicketInfo.Result.cmContainerTypes);
+                            licenses.Add(license);
+                        }
                     }
 
                     var cd = licenses.GroupBy(x => x.AssetID);
@@ -355,7 +398,7 @@ namespace LicenseManager.WIBU
                     Trace.WriteLine("ERROR: Getting activation-code data not successfull.");
 
                     Trace.WriteLine(string.Format("ReturnCode: {0}", returnCode.ToString()));
-                    if (jsonTicketInfo != null) Trace.WriteLine(string.Format("ErrorText: {0}", jsonTicketInfo.ReturnMessage.ErrorText));
+                    if (jsonTicketInfo != null && jsonTicketInfo.ReturnMessage != null) Trace.WriteLine(string.Format("ErrorText: {0}", jsonTicketInfo.ReturnMessage.ErrorText));
 					Trace.Unindent();
                 }
                 return returnCode;
@@ -370,48 +413,40 @@ namespace LicenseManager.WIBU
             }
 		}
 
-		static public void AutoprocessReceiptsAsync(CMActivationCode activationCode, CMDongle dongle, NetworkCredential proxyUser)
+		static public void AutoprocessReceiptsAsync(CMActivationCode activationCode, CMDongle dongle, uint firmCode, NetworkCredential proxyUser)
 		{
 			string maskedTicketID = activationCode.Name.Substring(0, 5).PadRight(activationCode.Name.Length - 5, '.');
 			Trace.WriteLine(string.Format("OM_WIBU.AutoprocessReceipts({0})", maskedTicketID));
 			string boxSerial = string.Format("{0}-{1}", dongle.BoxInfo.BoxMask, dongle.BoxInfo.SerialNumber);
+			Gateway_1901.GatewayCall call = new Gateway_1901.GatewayCall(InfoHelper.GetServerURI);
 
 			// get update again licenses
-			JsonUpdateAgain updateAgain = null;
-			if (JsonCall.GetLicenseUpdateAgain(activationCode.Name, boxSerial, URL_server, out updateAgain, proxyUser) == JsonReturnType.Success)
+			Gateway_1901.JsonUpdate updateAgain = null;
+			if (call.DoLicenseUpdateAgain(activationCode.Name, boxSerial, proxyUser, out updateAgain) == JsonReturnType.Ok)
 			{
 				string buffer;
-				CodeMeter.SetRemoteUpdateBuffer(updateAgain.Result.updateContext, out buffer);
+				CodeMeter.SetRemoteUpdateBuffer(updateAgain.Result.content, out buffer);
 			}
 
 			// send active licenses receipts
 			if (activationCode.JsonTicketInformation != null && !activationCode.IsClosed())
 			{
 				string requestBuffer;
-				CodeMeter.GetRemoteContextBuffer(boxSerial, dongle.FirmCode, out requestBuffer);
-				foreach (var license in activationCode.JsonTicketInformation.Result.ticketLicense)
+				CodeMeter.GetRemoteContextBuffer(boxSerial, firmCode, out requestBuffer);
+				try
 				{
-					foreach (var activation in license.activation)
+					Trace.WriteLine(string.Format("INFO: OM_WIBU.AutoprocessReceipts({0}) Send receipt for {1}", maskedTicketID, boxSerial));
+					Gateway_1901.JsonConfirmation confirmation = null;
+					JsonReturnType returnCodeReceipt = call.ConfirmLicenseUpdate(requestBuffer, proxyUser, out confirmation);
+					if (returnCodeReceipt != JsonReturnType.Ok)
 					{
-						if (activation.activationStatus != "closed" && activation.activationStatus != "closed_by_support")
-						{
-							try
-							{
-								Trace.WriteLine(string.Format("INFO: OM_WIBU.AutoprocessReceipts({0}) Send receipt for {1}", maskedTicketID, license.name));
-								JsonSendReceipt jsonSendReceipt = null;
-								JsonReturnType returnCodeReceipt = JsonCall.SendReceipt(activationCode.JsonTicketInformation.Result.ticketIdentification.Trim(), dongle.FirmCode, requestBuffer, license.ticketLicenseId.ToString(), URL_server, out jsonSendReceipt, proxyUser);
-								if (returnCodeReceipt != JsonReturnType.Success)
-								{
-									Trace.WriteLine(string.Format("ERROR: OM_WIBU.AutoprocessReceipts({0}) Failed to send receipt for {1} with message {2}", maskedTicketID, license.name, jsonSendReceipt.ReturnMessage.ErrorText));
-								}
-							}
-							catch (Exception ex)
-							{
-								Trace.WriteLine(string.Format("ERROR: OM_WIBU.AutoprocessReceipts({0}) Exception at send receipt for {1}  exception", maskedTicketID, license.name));
-								TraceHelper.TraceException(ex);
-							}
-						}
+						Trace.WriteLine(string.Format("ERROR: OM_WIBU.AutoprocessReceipts({0}) Failed to send receipt for {1} with message {2}", maskedTicketID, boxSerial, confirmation != null ? confirmation.ReturnMessage.ErrorText : returnCodeReceipt.ToString()));
 					}
+				}
+				catch (Exception ex)
+				{
+					Trace.WriteLine(string.Format("ERROR: OM_WIBU.AutoprocessReceipts({0}) Exception at send receipt for {1}  exception", maskedTicketID, boxSerial));
+					TraceHelper.TraceException(ex);
 				}
 			}
 			else
@@ -495,7 +530,7 @@ namespace LicenseManager.WIBU
 			return serverDongles;
 		}
 
-		static public DateTime ConvertFromcmTime(CmTime cmTime)
+		static public DateTime ConvertFromCmTime(CmTime cmTime)
         {
             if (cmTime.SecondsSince01_01_2000 == 0) return DateTime.MinValue;
 
@@ -503,15 +538,38 @@ namespace LicenseManager.WIBU
         }
 
         /// <summary>
-        /// Activates a product-license
+        /// Activates product-licenses
         /// </summary>
         /// <param name="ticketID"></param>
-        /// <param name="dongle"></param>
-        /// <param name="ticketLicenseId"></param>
-        /// <param name="assetName"></param>
+        /// <param name="dongle">dongle or context file that gets the licenses</param>
+        /// <param name="firmCode"></param>
+        /// <param name="ticketLicenseIds">license ids separated by ';'</param>
         /// <param name="ProxyUser"></param>
         /// <returns>Error-Code</returns>
-        static public int ActivateLicense(string ticketID, CMDongle dongle, int ticketLicenseId, string assetName, NetworkCredential ProxyUser)
+        static public int ActivateLicense(string ticketID, CMDongle dongle, uint firmCode, string ticketLicenseIds, NetworkCredential ProxyUser)
+        {
+            return updateLicenses(true, ticketID, dongle, firmCode, ticketLicenseIds, ProxyUser);
+        }
+
+        /// <summary>
+        /// Return product-licenses
+        /// </summary>
+        /// <param name="ticketID"></param>
+        /// <param name="dongle">dongle or context file that holds the licenses</param>
+        /// <param name="firmCode"></param>
+        /// <param name="ticketLicenseIds">license ids separated by ';'</param>
+        /// <param name="ProxyUser"></param>
+        /// <returns>Error-Code</returns>
+        static public int ReturnLicense(string ticketID, CMDongle dongle, uint firmCode, string ticketLicenseIds, NetworkCredential ProxyUser)
+        {
+            return updateLicenses(false, ticketID, dongle, firmCode, ticketLicenseIds, ProxyUser);
+        }
+
+        /// <summary>
+        /// Activates (activate = true) or returns product-licenses: remote context, update from the gateway,
+        /// update into the dongle, context again and receipt to the gateway.
+        /// </summary>
+        private static int updateLicenses(bool activate, string ticketID, CMDongle dongle, uint firmCode, string ticketLicenseIds, NetworkCredential ProxyUser)
         {
             if (string.IsNullOrEmpty(ticketID))
             {
@@ -521,178 +579,161 @@ namespace LicenseManager.WIBU
             {
                 throw new ArgumentNullException("dongle");
             }
-            if (string.IsNullOrEmpty(assetName))
-            {
-                throw new ArgumentNullException("assetName");
-            }
             string boxSerial = string.Format("{0}-{1}", dongle.BoxInfo.BoxMask, dongle.BoxInfo.SerialNumber);
             string maskedTicketID = ticketID.Substring(0, 5).PadRight(ticketID.Length - 5, '.');
+            string methodName = activate ? "ActivateLicenses" : "ReturnLicenses";
+            Action<string, string, string, string, string> traceError = activate ? (Action<string, string, string, string, string>)traceActivateError : traceReturnError;
 
             Stopwatch watch = Stopwatch.StartNew();
-            Trace.WriteLine("OM_WIBU.ActivateLicenses(ticket, boxSerial, ticketLicenseIds, callback).");
+            Trace.WriteLine(string.Format("OM_WIBU.{0}(ticket, boxSerial, ticketLicenseIds, callback).", methodName));
             Trace.Indent();
             Trace.WriteLine(string.Format("ActivationCode: {0}", maskedTicketID));
             Trace.WriteLine(string.Format("Dongle:         {0}", boxSerial));
-            Trace.WriteLine(string.Format("License:        {0}, {1}", ticketLicenseId.ToString(), assetName));
+            Trace.WriteLine(string.Format("License:        {0}, FirmCode: {1}", ticketLicenseIds, firmCode));
             Trace.Unindent();
-
+            raiseProgressChanged(ActivateLicenseState.Start);
 
             string serverSerial = boxSerial;
             // get remote context from dongle
             try
             {
                 string requestBuffer;
-                if (!CodeMeter.GetRemoteContextBuffer(serverSerial, dongle.FirmCode, out requestBuffer))
+                if (!getRemoteContext(dongle, serverSerial, firmCode, out requestBuffer))
                 {
-                    traceActivateError("Error at getting remote context", boxSerial, ticketLicenseId, maskedTicketID, string.Empty);
+                    traceError("Error at getting remote context", boxSerial, ticketLicenseIds, maskedTicketID, string.Empty);
                     return -1;
                 }
 
                 // get license from webserver
-                JsonGetLicenses jsonLicenseInformation;
-                JsonReturnType returnCodeLicense = JsonCall.GetLicenses(ticketID, dongle.FirmCode, requestBuffer, ticketLicenseId.ToString(), URL_server, out jsonLicenseInformation, ProxyUser);
-                if (returnCodeLicense != JsonReturnType.Success)
+                raiseProgressChanged(ActivateLicenseState.GettingLicenseFromServer);
+                string update, errorMessage;
+                JsonReturnType returnCodeLicense;
+                if (activate)
                 {
-                    traceActivateError("Error at getting license from server", boxSerial, ticketLicenseId, maskedTicketID, returnCodeLicense.ToString());
-                    return jsonLicenseInformation.ReturnMessage.ReturnCode;
+                    returnCodeLicense = new GatewayCall().DoActivation(ticketID, firmCode, requestBuffer, serverSerial, ticketLicenseIds, ProxyUser, out update, out errorMessage);
+                }
+                else
+                {
+                    string cmActId = GatewayCall.GetCmActId(firmCode, serverSerial, ref requestBuffer);
+                    returnCodeLicense = new GatewayCall().DoDeactivation(ticketID, firmCode, requestBuffer, serverSerial, ticketLicenseIds, cmActId, ProxyUser, out update, out errorMessage);
+                }
+                if (returnCodeLicense != JsonReturnType.Ok)
+                {
+                    traceError("Error at getting license from server " + errorMessage, boxSerial, ticketLicenseIds, maskedTicketID, returnCodeLicense.ToString());
+                    return (int)returnCodeLicense;
                 }
 
                 // set update context into dongle wia usb
                 string responseBuffer;
-                if (!CodeMeter.SetRemoteUpdateBuffer(jsonLicenseInformation.Result.updateContext, out responseBuffer))
+                if (!setRemoteUpdate(dongle, update, out responseBuffer))
                 {
-                    traceActivateError("Error at setting remote update", boxSerial, ticketLicenseId, maskedTicketID, string.Empty);
+                    traceError("Error at setting remote update", boxSerial, ticketLicenseIds, maskedTicketID, string.Empty);
                     return -1;
                 }
 
-                // get sendReceipt Context from dongle
-                if (!CodeMeter.GetRemoteContextBuffer(responseBuffer, dongle.FirmCode, out requestBuffer))
+                // a context file's receipt is its next context (SendFileContext)
+                if (!(dongle is CMContextFile))
                 {
-                    traceActivateError("Error at getting context for receipt", boxSerial, ticketLicenseId, maskedTicketID, string.Empty);
-                    return -1;
-                }
+                    // get sendReceipt Context from dongle
+                    raiseProgressChanged(ActivateLicenseState.GettingReceipt);
+                    if (!CodeMeter.GetRemoteContextBuffer(responseBuffer, firmCode, out requestBuffer))
+                    {
+                        traceError("Error at getting context for receipt", boxSerial, ticketLicenseIds, maskedTicketID, string.Empty);
+                        return -1;
+                    }
 
-                // send receipt to server
-                JsonSendReceipt jsonSendReceipt;
-                JsonReturnType returnCodeReceipt = JsonCall.SendReceipt(ticketID, dongle.FirmCode, requestBuffer, ticketLicenseId.ToString(), URL_server, out jsonSendReceipt, ProxyUser);
-                if (returnCodeReceipt != JsonReturnType.Success)
-                {
-                    traceActivateError("Error at sending receipt", boxSerial, ticketLicenseId, maskedTicketID, returnCodeReceipt.ToString());
-                    return jsonSendReceipt.ReturnMessage.ReturnCode;
+                    // send receipt to server
+                    raiseProgressChanged(ActivateLicenseState.SendingReceipt);
+                    JsonReturnType returnCodeReceipt = new GatewayCall().ConfirmUpdate(requestBuffer, ProxyUser, out errorMessage);
+                    if (returnCodeReceipt != JsonReturnType.Ok)
+                    {
+                        traceError("Error at sending receipt " + errorMessage, boxSerial, ticketLicenseIds, maskedTicketID, returnCodeReceipt.ToString());
+                        return (int)returnCodeReceipt;
+                    }
                 }
             }
             catch (Exception e)
             {
-                traceActivateError("Exception", boxSerial, ticketLicenseId, maskedTicketID, string.Empty);
+                traceError("Exception", boxSerial, ticketLicenseIds, maskedTicketID, string.Empty);
                 TraceHelper.TraceException(e);
                 return -1;
             }
             watch.Stop();
-            Trace.WriteLine(string.Format("OM_WIBU.ActivateLicenses(...). Finished in {0}ms", watch.ElapsedMilliseconds));
+            raiseProgressChanged(ActivateLicenseState.FinishedSuccessfull);
+            Trace.WriteLine(string.Format("OM_WIBU.{0}(...). Finished in {1}ms", methodName, watch.ElapsedMilliseconds));
             return 0;
-
         }
 
         /// <summary>
-        /// Return a product-license
+        /// Remote context of the dongle, for a context file the context that the file holds.
         /// </summary>
-        /// <param name="ticketID"></param>
-        /// <param name="dongle"></param>
-        /// <param name="ticketLicenseId"></param>
-        /// <param name="assetName"></param>
-        /// <param name="ProxyUser"></param>
-        /// <returns></returns>
-        static public int ReturnLicense(string ticketID, CMDongle dongle, int ticketLicenseId, string assetName, NetworkCredential ProxyUser)
+        private static bool getRemoteContext(CMDongle dongle, string serial, uint firmCode, out string context)
         {
-            if (string.IsNullOrEmpty(ticketID))
+            raiseProgressChanged(ActivateLicenseState.GettingRemoteContext);
+            if (dongle is CMContextFile)
             {
-                throw new ArgumentNullException("ticketID");
+                context = ((CMContextFile)dongle).Context;
+                return true;
             }
-            if (dongle == null)
+
+            return CodeMeter.GetRemoteContextBuffer(serial, firmCode, out context);
+        }
+
+        /// <summary>
+        /// Sets the update into the dongle, for a context file the update is written into a file beside it (UpdateFilePath).
+        /// </summary>
+        private static bool setRemoteUpdate(CMDongle dongle, string update, out string newSerial)
+        {
+            raiseProgressChanged(ActivateLicenseState.SettingRemoteUpdateFile);
+            if (dongle is CMContextFile)
             {
-                throw new ArgumentNullException("dongle");
+                CMContextFile contextFile = (CMContextFile)dongle;
+                newSerial = contextFile.InternalName;
+                contextFile.UpdateFilePath = Path.ChangeExtension(contextFile.FilePath, ".WibuCmRaU");
+                File.WriteAllText(contextFile.UpdateFilePath, update);
+                return true;
             }
-            if (string.IsNullOrEmpty(assetName))
+
+            return CodeMeter.SetRemoteUpdateBuffer(update, out newSerial);
+        }
+
+        /// <summary>
+        /// Sends the context of a context file to the gateway, as receipt of an update that is applied off-line.
+        /// </summary>
+        /// <returns>0 if the gateway takes it</returns>
+        static public int SendFileContext(CMContextFile contextFile, NetworkCredential proxyUser)
+        {
+            Trace.WriteLine(string.Format("OM_WIBU.SendFileContext({0})", contextFile.FilePath));
+            string errorMessage;
+            JsonReturnType returnCode = new GatewayCall().ConfirmUpdate(contextFile.Context, proxyUser, out errorMessage);
+            if (returnCode != JsonReturnType.Ok)
             {
-                throw new ArgumentNullException("ticketLicenseName");
+                Trace.WriteLine(string.Format("ERROR: OM_WIBU.SendFileContext({0}). JsonReturnType: {1} {2}", contextFile.FilePath, returnCode, errorMessage));
             }
-            string maskedTicketID = ticketID.Substring(0, 5).PadRight(ticketID.Length - 5, '.');
-            string boxSerial = string.Format("{0}-{1}", dongle.BoxInfo.BoxMask, dongle.BoxInfo.SerialNumber);
 
-            Stopwatch watch = Stopwatch.StartNew();
-            Trace.WriteLine("OM_WIBU.ReturnLicenses(ticket, boxSerial, ticketLicenseIds, callback).");
-            Trace.Indent();
-            Trace.WriteLine(string.Format("ActivationCode: {0}", maskedTicketID));
-            Trace.WriteLine(string.Format("Dongle:         {0}", boxSerial));
-            Trace.WriteLine(string.Format("License:        {0}, {1}", ticketLicenseId.ToString(), assetName));
-            Trace.Unindent();
+            return (int)returnCode;
+        }
 
-
-			string serverSerial = boxSerial;
-			try
-            {
-				// get remote context from dongle
-				string requestBuffer;
-                if (!CodeMeter.GetRemoteContextBuffer(serverSerial, dongle.FirmCode, out requestBuffer))
-                {
-                    traceReturnError("Error at getting remote context", boxSerial, ticketLicenseId, maskedTicketID, string.Empty);
-                    return -1;
-                }
-
-                // get license from webserver
-                JsonReturnLicenses jsonLicenseInformation;
-                JsonReturnType returnCodeLicense = JsonCall.ReturnLicenses(ticketID, dongle.FirmCode, requestBuffer, ticketLicenseId.ToString(), URL_server, out jsonLicenseInformation, ProxyUser);
-                if (returnCodeLicense != JsonReturnType.Success)
-                {
-                    if (jsonLicenseInformation != null && jsonLicenseInformation.ReturnMessage.ReturnCode == 403046413)
-                    {
-                        traceReturnError("Failed to return. The last action isn't complete yet. Restart LicenseManager!", boxSerial, ticketLicenseId, maskedTicketID, returnCodeLicense.ToString());
-                    }
-                    else
-                    {
-                        traceReturnError("Error at getting license from server", boxSerial, ticketLicenseId, maskedTicketID, returnCodeLicense.ToString());
-                    }
-                    return jsonLicenseInformation != null ? jsonLicenseInformation.ReturnMessage.ReturnCode : -1;
-                }
-
-                // set update context into dongle wia usb
-                string responseBuffer;
-                if (!CodeMeter.SetRemoteUpdateBuffer(jsonLicenseInformation.Result.updateContext, out responseBuffer))
-                {
-                    traceReturnError("Error at setting remote update", boxSerial, ticketLicenseId, maskedTicketID, string.Empty);
-                    return -1;
-                }
-
-                // get sendReceipt Context from dongle
-                if (!CodeMeter.GetRemoteContextBuffer(responseBuffer, dongle.FirmCode, out requestBuffer))
-                {
-                    traceReturnError("Error at getting context for receipt", boxSerial, ticketLicenseId, maskedTicketID, string.Empty);
-                    return -1;
-                }
-                
-                // send receipt to server
-                JsonSendReceipt jsonSendReceipt;
-                JsonReturnType returnCodeReceipt = JsonCall.SendReceipt(ticketID, dongle.FirmCode, requestBuffer, ticketLicenseId.ToString(), URL_server, out jsonSendReceipt, ProxyUser);
-                if (returnCodeReceipt != JsonReturnType.Success)
-                {
-                    traceReturnError("Error at sending receipt", boxSerial, ticketLicenseId, maskedTicketID, returnCodeReceipt.ToString());
-                    return jsonSendReceipt.ReturnMessage.ReturnCode;
-				}
-            }
-            catch (Exception e)
-            {
-                traceReturnError("Exception", boxSerial, ticketLicenseId, maskedTicketID, string.Empty);
-                TraceHelper.TraceException(e);
-                return -1;
-            }
-            watch.Stop();
-            Trace.WriteLine(string.Format("OM_WIBU.ReturnLicenses(...). Finished in {0}ms", watch.ElapsedMilliseconds));
-            return 0;
-		}
+        /// <summary>
+        /// Turns on the LED of a local dongle.
+        /// </summary>
+        static public void TurnOnDongleLEDs(CMDongle dongle, DongleLED led)
+        {
+            Api api = new Api();
+            CmAccess2 ac = new CmAccess2();
+            ac.Ctrl = ac.Ctrl | CtrlNoUserLimit;
+            ac.BoxMask = dongle.BoxInfo.BoxMask;
+            ac.SerialNumber = dongle.BoxInfo.SerialNumber;
+            HCMSysEntry sessionBox = api.CmAccess2(AccessLocal, ac);
+            bool result = sessionBox != null && api.CmSetLed(sessionBox, (uint)led);
+            api.CmRelease(sessionBox);
+            Trace.WriteLine(string.Format("OM_WIBU.TurnOnDongleLEDs({0}, {1}) - Result: {2}", dongle.Name, led, result));
+        }
 
 		// ----------------
-		private static void traceActivateError(string errorMessage, string boxSerial, int ticketLicenseId, string maskedTickedID, string jsonResult)
+		private static void traceActivateError(string errorMessage, string boxSerial, string ticketLicenseIds, string maskedTickedID, string jsonResult)
         {
+            raiseProgressChanged(ActivateLicenseState.Error);
             Trace.Indent();
             if (!string.IsNullOrEmpty(jsonResult))
             {
@@ -703,8 +744,9 @@ namespace LicenseManager.WIBU
             Trace.WriteLine(string.Format("ERROR: OM_WIBU.ActivateLicenses(...). {0}", errorMessage));
         }
 
-        private static void traceReturnError(string errorMessage, string boxSerial, int ticketLicenseId, string maskedTickedID, string jsonResult)
+        private static void traceReturnError(string errorMessage, string boxSerial, string ticketLicenseIds, string maskedTickedID, string jsonResult)
         {
+            raiseProgressChanged(ActivateLicenseState.Error);
             Trace.Indent();
             if (!string.IsNullOrEmpty(jsonResult))
             {

@@ -17,6 +17,14 @@ namespace LicenseManager.WIBU
     }
 
     /// <summary>
+    /// LEDs of a dongle (OM_WIBU.TurnOnDongleLEDs)
+    /// </summary>
+    public enum DongleLED
+    {
+        RED_LED = 2,
+    }
+
+    /// <summary>
     /// https://www.wibu.com/portal/license_gateway/rest-interface.html
     /// </summary>
     public static class GatewayReturnCodes
