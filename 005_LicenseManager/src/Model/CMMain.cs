@@ -437,7 +437,7 @@ namespace LicenseManager.Model
                     string[] serverKeys = GetServerKeys();
                     int ServerNum = 1;
                     string ServerKey = String.Format("Server{0}", ServerNum);
-                    while (serverKeys.Contains(ServerKey))
+                    while (serverKeys.Contains(ServerKey, StringComparer.OrdinalIgnoreCase))
                     {
                         String serverName = GetServerName(ServerKey);
                         if ("255.255.255.255" != serverName) //this means "broadcast" aka ANY network license server
@@ -473,7 +473,7 @@ namespace LicenseManager.Model
 
         private String[] GetServerKeys()
         {
-            return Registry.LocalMachine.OpenSubKey(CMMain.WIBU_SERVER_REGKEY).OpenSubKey(@"ServerSearchList").GetSubKeyNames() as string[];
+            return Registry.LocalMachine.OpenSubKey(CMMain.WIBU_SERVER_REGKEY).OpenSubKey(@"ServerSearchList").GetSubKeyNames().OrderBy(name => name, StringComparer.OrdinalIgnoreCase).ToArray();
         }
 
         private void DeleteServerKey(String ServerKey)
@@ -676,7 +676,7 @@ namespace LicenseManager.Model
             if (isSuccess)
             {
                 StartAsShopViewer = productCode == CAMOB_BASE_PRODUCT;
-                isSuccess = SetValueInRegistry(OM_BASEPRODUCT_VALUENAME, productCode, false, RegistryValueKind.String);
+                isSuccess = SetValueInRegistry(OM_BASEPRODUCT_VALUENAME, productCode.ToString(), false, RegistryValueKind.String);
             }
 
             return isSuccess;
