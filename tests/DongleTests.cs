@@ -1,6 +1,8 @@
 namespace LicenseManager.Tests
 {
+    using System;
     using System.Collections.Generic;
+    using System.Threading.Tasks;
     using CodeMeter;
     using LicenseManager.Model;
     using Xunit;
@@ -44,6 +46,46 @@ namespace LicenseManager.Tests
             Assert.Equal(new List<uint> { FC5 }, server.SupportedFirmCodes);
 
             Assert.Equal(new List<uint> { FC5, FC6 }, new CMSoftKey(new CmBoxInfo { BoxMask = 0x02 }).SupportedFirmCodes);
+        }
+
+        [Fact]
+        public async Task LoadDongles_UnderStandIn_LoadedWithoutLicences()
+        {
+            CMMain model = new CMMain();
+            CMDongle dongle = new CMDongle(new CmBoxInfo { BoxMask = 0x80, SerialNumber = 3 });
+            model.CMContainers.Add(dongle);
+            int loadChanged = 0;
+            dongle.LoadChanged += (s, e) => loadChanged++;
+
+            await model.LoadDonglesAsync();
+            model.TurnOffDongleLEDs();
+
+            Assert.True(dongle.IsLoaded);
+            Assert.Equal(1, loadChanged);
+            Assert.Empty(dongle.Assets);
+            Assert.Empty(dongle.AvailableFirmCodes);
+        }
+
+        [Fact]
+        public void BoxEntryAndClientAccess_AsTheRuntimeGivesThem()
+        {
+            CmBoxEntry2 entry = new CmBoxEntry2 { ProductCode = 100001, LicenseQuantity = 3 };
+            entry.ExpirationTime = new CmTime { SecondsSince01_01_2000 = 1, Year = 2030, Month = 3, Day = 4, Hours = 5, Minutes = 6, Seconds = 7 };
+            CMAsset asset = new CMAsset(entry);
+            Assert.Equal(new DateTime(2030, 3, 4, 5, 6, 7), asset.ExpirationDate);
+            Assert.Equal(3u, asset.LicenseQuantity);
+            Assert.False(asset.IsExpired);
+
+            CMAsset infinite = new CMAsset(new CmBoxEntry2 { LicenseQuantity = 3, LicenseQuantityFlags = 0x0400 });
+            Assert.Equal(0u, infinite.LicenseQuantity);
+            Assert.Equal(DateTime.MinValue, infinite.ExpirationDate);
+
+            CmNetInfoUserExt netInfo = new CmNetInfoUserExt { AccessMode = 0x300, ClientAddress = "192.0.2.5" };
+            netInfo.Credential.UserDefinedText = "Night shift [PC-17]";
+            CMClientAccessInfo access = new CMClientAccessInfo(netInfo);
+            Assert.Equal(CMAccessMode.StationShare, access.Mode);
+            Assert.Equal("PC-17", access.ComputerName);
+            Assert.Equal("Night shift", access.Note);
         }
     }
 }

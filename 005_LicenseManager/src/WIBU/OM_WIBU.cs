@@ -398,7 +398,7 @@ namespace LicenseManager.WIBU
                     Trace.WriteLine("ERROR: Getting activation-code data not successfull.");
 
                     Trace.WriteLine(string.Format("ReturnCode: {0}", returnCode.ToString()));
-                    if (jsonTicketInfo != null && jsonTicketInfo.ReturnMessage != null) Trace.WriteLine(string.Format("ErrorText: {0}", jsonTicketInfo.ReturnMessage.ErrorText));
+                    if (jsonTicketInfo != null) Trace.WriteLine(string.Format("ErrorText: {0}", jsonTicketInfo.ReturnMessage.ErrorText));
 					Trace.Unindent();
                 }
                 return returnCode;
@@ -440,7 +440,7 @@ namespace LicenseManager.WIBU
 					JsonReturnType returnCodeReceipt = call.ConfirmLicenseUpdate(requestBuffer, proxyUser, out confirmation);
 					if (returnCodeReceipt != JsonReturnType.Ok)
 					{
-						Trace.WriteLine(string.Format("ERROR: OM_WIBU.AutoprocessReceipts({0}) Failed to send receipt for {1} with message {2}", maskedTicketID, boxSerial, confirmation != null ? confirmation.ReturnMessage.ErrorText : returnCodeReceipt.ToString()));
+						Trace.WriteLine(string.Format("ERROR: OM_WIBU.AutoprocessReceipts({0}) Failed to send receipt for {1} with message {2}", maskedTicketID, boxSerial, confirmation.ReturnMessage.ErrorText));
 					}
 				}
 				catch (Exception ex)
