@@ -74,6 +74,7 @@ namespace LicenseManager.Tests
                 Assert.Equal(new object[] { ActivateLicenseState.Start, ActivateLicenseState.GettingRemoteContext, ActivateLicenseState.Error }, states);
 
                 Assert.NotEqual(0, await code.ReturnAsync(new[] { toReturn }, dongle, (uint)CMContainer.omFirmCodes.FirmCode_6, null));
+                Assert.True(toReturn.IsActivated);
             }
         }
 

@@ -17,7 +17,7 @@ namespace LicenseManager.VM
     using System.Threading.Tasks;
     using System.Windows;
     using System.Windows.Data;
-    using WibuCmNetNs;
+    using LicenseManager.WIBU;
 
     #endregion
 

@@ -121,7 +121,7 @@ namespace LicenseManager.Model
 
                 foreach (CMProductLicense lic in licensesToReturn)
                 {
-                    lic.IsActivated = false;
+                    lic.IsActivated &= result != 0;
                 }
             }
             catch { }

@@ -1,0 +1,9 @@
+namespace LicenseManager.Controls.WaitDialog
+{
+    public enum WaitDialogState
+    {
+        Start,
+        CompletedSuccessfully,
+        Failed
+    }
+}
