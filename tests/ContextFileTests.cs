@@ -1,7 +1,6 @@
 namespace LicenseManager.Tests
 {
     using System.IO;
-    using System.Linq;
     using System.Threading.Tasks;
     using LicenseManager.Communication.Gateway_1901;
     using LicenseManager.Model;
@@ -32,8 +31,8 @@ namespace LicenseManager.Tests
             Assert.Equal("3-1234567", contextFile.InternalName);
             Assert.Equal(new object[] { (ushort)3, 1234567u, (byte)2, (byte)7, (ushort)5, (ushort)6 },
                 new object[] { contextFile.BoxInfo.BoxMask, contextFile.BoxInfo.SerialNumber, contextFile.BoxInfo.MajorVersion, contextFile.BoxInfo.MinorVersion, contextFile.BoxInfo.BoxKeyId, contextFile.BoxInfo.UserKeyId });
-            Assert.Equal(new byte[] { 0x0A, 0x0B }, contextFile.BoxInfo.BoxPublicKey.Take(2));
-            Assert.Equal(new byte[] { 0x1F, 0x2F }, contextFile.BoxInfo.SerialPublicKey.Take(2));
+            Assert.Equal(new byte[] { 0x0A, 0x0B, 0x0C, 0x0D, 0x0E }, contextFile.BoxInfo.BoxPublicKey);
+            Assert.Equal(new byte[] { 0x1F, 0x2F, 0x3F }, contextFile.BoxInfo.SerialPublicKey);
 
             model.CMContainers.Add(contextFile);
             Assert.Null(model.ReadContextFile(WriteContextFile(), out errorMessage));

@@ -155,7 +155,8 @@ namespace LicenseManager.Tests
             CMMain model = new CMMain();
             Assert.False(await model.SetServerListAsync(new ObservableCollection<string> { "alpha", "255.255.255.255" }, true));
             Assert.Equal("alpha,255.255.255.255", Configuration("LicenseServer"));
-            Assert.Equal(2, searchList.GetSubKeyNames().Length);
+            // opened again: under Mono, the model closing its handle on this key closes ours too
+            Assert.Equal(2, Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WIBU-SYSTEMS\CodeMeter\Server\CurrentVersion\ServerSearchList").GetSubKeyNames().Length);
             Assert.Equal(new[] { "alpha" }, model.GetServerSearchList());
         }
 

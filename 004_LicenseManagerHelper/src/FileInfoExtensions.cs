@@ -42,7 +42,7 @@ namespace LicenseManager.Helper
 
                     try
                     {
-                        using (StreamWriter fileWriter = new StreamWriter(fileStreamWrite, Encoding.GetEncoding(1252)))
+                        using (StreamWriter fileWriter = new StreamWriter(fileStreamWrite, Encoding.GetEncoding(1252), 1024, true))
                         {
                             fileWriter.Write(text);
                         }
@@ -56,7 +56,7 @@ namespace LicenseManager.Helper
                 
 
                 fileStreamWrite.Close();
-                bRes = true;
+                bRes = bRetryWrite;
             }
             catch
             {

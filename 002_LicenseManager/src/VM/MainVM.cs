@@ -647,7 +647,7 @@ namespace LicenseManager.VM
                                 {
                                     DongleVM model = Containers.FirstOrDefault(x => x is DongleVM) as DongleVM;
 
-                                    if (model == null)
+                                    if (model != null)
                                         await newContainer.LoadAsync(model);
                                 }
                             }

@@ -32,7 +32,7 @@ namespace LicenseManager.Helper
                 {
                     try
                     {
-                        using (StreamWriter sw = new StreamWriter(stream, System.Text.Encoding.GetEncoding(1252)))
+                        using (StreamWriter sw = new StreamWriter(stream, System.Text.Encoding.GetEncoding(1252), 1024, true))
                         {
                             sw.Write(text);
                         }
@@ -42,7 +42,7 @@ namespace LicenseManager.Helper
                     { }
                 }
                 stream.Close();
-                result = true;
+                result = successfullyWrite;
             }
             catch { }
             return result;

@@ -129,7 +129,7 @@ namespace LicenseManager.Helper
                 if (ipAddresses == null)
                 {
                     // default value
-                    ipAddresses = new string[] { "172.0.0.1" };
+                    ipAddresses = new string[] { "127.0.0.1" };
                     try
                     {
                         ipAddresses = Dns.GetHostEntry(string.Empty).AddressList
@@ -250,6 +250,7 @@ namespace LicenseManager.Helper
                         Trace.TraceError("InfoHelper.IsInternetAviable() - Exception");
                         TraceHelper.TraceException(webEx);
                     }
+                    response?.Close();
                 }
             }
             catch (Exception ex)
@@ -303,7 +304,7 @@ namespace LicenseManager.Helper
                 string publicPath = Environment.GetEnvironmentVariable("PUBLIC");
                 string defaultValue = Path.Combine(publicPath, "Documents\\JALBETRA");
                 string key = @"SOFTWARE\Wow6432Node\JALBETRA\common\Configuration";
-                string stdPath = Registry.GetValue("HKEY_LOCAL_MACHINE\\" + key, "GlobalWorkingSpace", defaultValue) as string;
+                string stdPath = Registry.GetValue("HKEY_LOCAL_MACHINE\\" + key, "GlobalWorkingSpace", defaultValue) as string ?? defaultValue;
                 return Path.Combine(stdPath, "TMP");
             }
             catch
@@ -320,18 +321,21 @@ namespace LicenseManager.Helper
             {
                 string pathOfApplication = Assembly.GetEntryAssembly().Location;
                 pathOfApplication = pathOfApplication.ToLower();
-                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(string.Format(@"SOFTWARE\JALBETRA\{0}", APP_NAME), false);
-                if (regKey != null)
+                using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(string.Format(@"SOFTWARE\JALBETRA\{0}", APP_NAME), false))
                 {
-                    string[] values = regKey.GetSubKeyNames();
-                    string subPath;
-                    foreach (string s in values)
+                    if (regKey != null)
                     {
-                        subPath = string.Empty;
-                        subPath = regKey.OpenSubKey(s).GetValue("Path") as string;
-                        if (!string.IsNullOrEmpty(subPath) && pathOfApplication.ToLower() == subPath.ToLower())
+                        string[] values = regKey.GetSubKeyNames();
+                        string subPath;
+                        foreach (string s in values)
                         {
-                            result = s;
+                            subPath = string.Empty;
+                            using (RegistryKey subKey = regKey.OpenSubKey(s))
+                                subPath = subKey.GetValue("Path") as string;
+                            if (!string.IsNullOrEmpty(subPath) && pathOfApplication.ToLower() == subPath.ToLower())
+                            {
+                                result = s;
+                            }
                         }
                     }
                 }
@@ -349,10 +353,12 @@ namespace LicenseManager.Helper
             string version = GetApplicationVersion();
             try
             {
-                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(string.Format(@"SOFTWARE\JALBETRA\{0}\{1}", APP_NAME, version), false);
-                if (regKey != null)
+                using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(string.Format(@"SOFTWARE\JALBETRA\{0}\{1}", APP_NAME, version), false))
                 {
-                    result = regKey.GetValue(SERVICEPACK_VALUENAME) as string;
+                    if (regKey != null)
+                    {
+                        result = regKey.GetValue(SERVICEPACK_VALUENAME) as string;
+                    }
                 }
             }
             catch

@@ -21,7 +21,7 @@ namespace LicenseManager.Model
         private static byte[] HexValStrToByteArray(string hexValStr)
         {
             List<byte> bytes = new List<byte>();
-            for (int i = 0; i < hexValStr.Length - 2; i += 2)
+            for (int i = 0; i < hexValStr.Length - 1; i += 2)
             {
                 byte b = System.Convert.ToByte(hexValStr.Substring(i, 2), 16);
                 bytes.Add(b);

@@ -285,7 +285,7 @@ namespace LicenseManager.Model
                         //Await until all containers are loaded (to minimize service restart time).
                         int elapsedMilliseconds = 0;
                         int delay = 50;
-                        while (!CMContainers.Any(x => x.IsLoaded) && elapsedMilliseconds < 30000)
+                        while (!CMContainers.All(x => x.IsLoaded) && elapsedMilliseconds < 30000)
                         {
                             //This is NOT an arbitrary delay!
                             //CodeMeter does NOT behave well when starting and stopping rapidly.
@@ -461,24 +461,33 @@ namespace LicenseManager.Model
 
         private void SetServerName(String ServerKey, String ServerName)
         {
-            RegistryKey regKey = Registry.LocalMachine.OpenSubKey(CMMain.WIBU_SERVER_REGKEY, true);
-            regKey.CreateSubKey(@"ServerSearchList\" + ServerKey);
-            regKey.OpenSubKey(@"ServerSearchList\" + ServerKey, true).SetValue("Address", ServerName, RegistryValueKind.String);
+            using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(CMMain.WIBU_SERVER_REGKEY, true))
+            {
+                regKey.CreateSubKey(@"ServerSearchList\" + ServerKey).Close();
+                using (RegistryKey serverKey = regKey.OpenSubKey(@"ServerSearchList\" + ServerKey, true))
+                    serverKey.SetValue("Address", ServerName, RegistryValueKind.String);
+            }
         }
 
         private String GetServerName(String ServerKey)
         {
-            return Registry.LocalMachine.OpenSubKey(CMMain.WIBU_SERVER_REGKEY).OpenSubKey(@"ServerSearchList\" + ServerKey).GetValue("Address") as string;
+            using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(CMMain.WIBU_SERVER_REGKEY))
+            using (RegistryKey serverKey = regKey.OpenSubKey(@"ServerSearchList\" + ServerKey))
+                return serverKey.GetValue("Address") as string;
         }
 
         private String[] GetServerKeys()
         {
-            return Registry.LocalMachine.OpenSubKey(CMMain.WIBU_SERVER_REGKEY).OpenSubKey(@"ServerSearchList").GetSubKeyNames().OrderBy(name => name, StringComparer.OrdinalIgnoreCase).ToArray();
+            using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(CMMain.WIBU_SERVER_REGKEY))
+            using (RegistryKey listKey = regKey.OpenSubKey(@"ServerSearchList"))
+                return listKey.GetSubKeyNames().OrderBy(name => name, StringComparer.OrdinalIgnoreCase).ToArray();
         }
 
         private void DeleteServerKey(String ServerKey)
         {
-            Registry.LocalMachine.OpenSubKey(CMMain.WIBU_SERVER_REGKEY, true).OpenSubKey(@"ServerSearchList", true).DeleteSubKeyTree(ServerKey, false);
+            using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(CMMain.WIBU_SERVER_REGKEY, true))
+            using (RegistryKey listKey = regKey.OpenSubKey(@"ServerSearchList", true))
+                listKey.DeleteSubKeyTree(ServerKey, false);
         }
 
         private string GetCMVersion()

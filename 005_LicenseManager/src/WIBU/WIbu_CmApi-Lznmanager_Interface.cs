@@ -269,7 +269,7 @@ namespace LicenseManager.WIBU
             CodeMeterAccess.Ctrl |= CmAccess.Option.Shared | CmAccess.Option.RefTime;
             HCMSysEntry CmHandle = CodeMeterApi.CmAccess2(CmAccessOption.Direct, CodeMeterAccess);
 
-            CmBoxInfo[] CodeMeterBoxes = CodeMeterApi.CmGetBoxes(CmHandle, CmGetBoxesOption.All);
+            CmBoxInfo[] CodeMeterBoxes = CodeMeterApi.CmGetBoxes(CmHandle, CmGetBoxesOption.All) ?? new CmBoxInfo[0];
             CodeMeterApi.CmRelease(CmHandle);
 
             SortedList<String, String> serials = new SortedList<String, String>();
