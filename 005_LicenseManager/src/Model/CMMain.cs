@@ -463,8 +463,7 @@ namespace LicenseManager.Model
         {
             using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(CMMain.WIBU_SERVER_REGKEY, true))
             {
-                regKey.CreateSubKey(@"ServerSearchList\" + ServerKey).Close();
-                using (RegistryKey serverKey = regKey.OpenSubKey(@"ServerSearchList\" + ServerKey, true))
+                using (RegistryKey serverKey = regKey.CreateSubKey(@"ServerSearchList\" + ServerKey))
                     serverKey.SetValue("Address", ServerName, RegistryValueKind.String);
             }
         }
