@@ -50,7 +50,7 @@ namespace LicenseManager.Communication
 
                 System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
 
-                if (status != 0)
+                if (status != JsonReturnType.Ok)
                 {
                     if (getLicenses != null)
                     {
@@ -86,7 +86,7 @@ namespace LicenseManager.Communication
                 Communication.Gateway_1901.JsonConfirmation confirm;
 
                 status = call.ConfirmLicenseUpdate(context, ProxyUser, out confirm);
-                if (status != 0)
+                if (status != JsonReturnType.Ok)
                 {
                     if (confirm != null)
                     {
@@ -129,7 +129,7 @@ namespace LicenseManager.Communication
                 Communication.Gateway_1901.JsonUpdate getLicenses;
 
                 status = call.DoDeactivation(ticket, firmCode, context, ticketLicenseIds, cmActId, serial, ProxyUser, out getLicenses);
-                if (status == 0)
+                if (status == JsonReturnType.Ok)
                 {
                     // decode license update from base64
                     System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
@@ -450,7 +450,7 @@ namespace LicenseManager.Communication
                         if (jsonmessage.ReturnMessage.ReturnCode == 0)
                             return JsonReturnType.Ok;
 
-                        if (jsonmessage.ReturnMessage.ReturnCode == 403046401)
+                        if (jsonmessage.ReturnMessage.ReturnCode == GatewayReturnCodes.LCGW_ERROR_INTERNALSERVERERROR)
                             return JsonReturnType.ServerError;
 
                         return JsonReturnType.ClientError;

@@ -176,7 +176,7 @@ namespace LicenseManager.Communication
                 }
                 if (jsonmessage.ReturnMessage.ReturnCode == 0)
                     return JsonReturnType.Ok;
-                if (jsonmessage.ReturnMessage.ReturnCode == 403046401)
+                if (jsonmessage.ReturnMessage.ReturnCode == GatewayReturnCodes.LCGW_ERROR_INTERNALSERVERERROR)
                 {
                     Trace.WriteLine(String.Format("ERROR: JSON server error"));
                     Trace.WriteLine(String.Format("ErrorText: {0}", jsonmessage.ReturnMessage.ErrorText));

@@ -436,7 +436,7 @@ namespace LicenseManager.WIBU
                 {
                     return JsonReturnType.Ok;
                 }
-                if (returnValue.ReturnMessage.ReturnCode == 403046401)
+                if (returnValue.ReturnMessage.ReturnCode == GatewayReturnCodes.LCGW_ERROR_INTERNALSERVERERROR)
                 {
                     System.Diagnostics.Trace.WriteLine(String.Format("ERROR: JSON server error."));
                     return JsonReturnType.ServerError;

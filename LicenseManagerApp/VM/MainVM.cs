@@ -310,7 +310,7 @@ namespace LicenseManager.VM
 
         public bool IsSelectingHCSBundleListOptionsAllowed
         {
-            get { return IsSelectingBaseProductCodeHCSAllowed && SelectedBaseProductCodeHCS != 0; }
+            get { return IsSelectingBaseProductCodeHCSAllowed && SelectedBaseProductCodeHCS != CMMain.DEFAULT_BASE_PRODUCT; }
         }
 
         public uint SelectedBaseProductCodeHCS
@@ -385,13 +385,13 @@ namespace LicenseManager.VM
             {
                 if (value)
                 {
-                    SelectedBaseProductCode = 100003;
-                    SelectedBaseProductCodeHCS = 100003;
+                    SelectedBaseProductCode = CMMain.CAMOB_BASE_PRODUCT;
+                    SelectedBaseProductCodeHCS = CMMain.CAMOB_BASE_PRODUCT;
                 }
                 else
                 {
-                    SelectedBaseProductCode = 0;
-                    SelectedBaseProductCodeHCS = 0;
+                    SelectedBaseProductCode = CMMain.DEFAULT_BASE_PRODUCT;
+                    SelectedBaseProductCodeHCS = CMMain.DEFAULT_BASE_PRODUCT;
                 }
                 OnPropertyChanged(string.Empty);
             }
@@ -1040,11 +1040,11 @@ namespace LicenseManager.VM
         {
             AssetVM baseProductcode = _AvailableBaseProducts.FirstOrDefault(x => x.ProductCode == SelectedBaseProductCode);
             if (baseProductcode == null)
-                SelectedBaseProductCode = 0;
+                SelectedBaseProductCode = CMMain.DEFAULT_BASE_PRODUCT;
 
             baseProductcode = _AvailableBaseProductsHCS.FirstOrDefault(x => x.ProductCode == SelectedBaseProductCodeHCS);
             if (baseProductcode == null)
-                SelectedBaseProductCodeHCS = 0;
+                SelectedBaseProductCodeHCS = CMMain.DEFAULT_BASE_PRODUCT;
 
             OnPropertyChanged("SelectedBaseProductCode");
             OnPropertyChanged("SelectedBaseProductCodeHCS");
