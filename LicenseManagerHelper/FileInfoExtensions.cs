@@ -35,9 +35,9 @@ namespace LicenseManager.Helper
                     fileStreamWrite = _this.Create();
                 }
 
-                bool bRetryWrite = false;
+                bool bWriteSucceeded = false;
                 Int32 nMaxRetryCount = 10;
-                for (Int32 i = 0; bRetryWrite == false && i < nMaxRetryCount; ++i)
+                for (Int32 i = 0; bWriteSucceeded == false && i < nMaxRetryCount; ++i)
                 {
 
                     try
@@ -47,7 +47,7 @@ namespace LicenseManager.Helper
                             fileWriter.Write(text);
                         }
 
-                        bRetryWrite = true;
+                        bWriteSucceeded = true;
                     }
                     catch
                     {
@@ -56,7 +56,7 @@ namespace LicenseManager.Helper
                 
 
                 fileStreamWrite.Close();
-                bRes = bRetryWrite;
+                bRes = bWriteSucceeded;
             }
             catch
             {

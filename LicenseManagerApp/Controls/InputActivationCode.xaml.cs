@@ -80,9 +80,9 @@ namespace LicenseManager.Controls
                 return;
             }
             if (currentTextBox.Text.Length < 5) { return; }
-            var textBox2Sinal = currentTextBox.CaretIndex;
+            var caretIndex = currentTextBox.CaretIndex;
             currentTextBox.Text = currentTextBox.Text.Substring(0, 5);
-            currentTextBox.CaretIndex = textBox2Sinal;
+            currentTextBox.CaretIndex = caretIndex;
             if (currentTextBox.CaretIndex != currentTextBox.Text.Length) { return; }
             nextTextBox.Focus();
             nextTextBox.CaretIndex = nextTextBox.Text.Length;

@@ -45,7 +45,7 @@ namespace LicenseManager.VM
         private RelayCommand _ServerListCommand;
 
         private bool isLicenseServer;
-        private bool _IsServerRunningChanging = false;
+        private bool _IsLicenseServerChanging = false;
         private bool isSpecificServerUsed;
         private bool isInternetAvailable;
         private bool isProxyWithAuth;
@@ -257,15 +257,15 @@ namespace LicenseManager.VM
         {
             get
             {
-                return _IsServerRunningChanging;
+                return _IsLicenseServerChanging;
             }
 
             private set
             {
-                if (_IsServerRunningChanging == value)
+                if (_IsLicenseServerChanging == value)
                     return;
 
-                _IsServerRunningChanging = value;
+                _IsLicenseServerChanging = value;
                 OnPropertyChanged("IsLicenseServerChanging");
                 OnPropertyChanged("IsLicenseServerChangingAllowed");
             }
@@ -674,8 +674,8 @@ namespace LicenseManager.VM
                         ofd.Filter = Resources.CONTEXT_FILES + " (*.WibuCmRaC)|*.WibuCmRaC";
                         if (ofd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                         {
-                            string compatibilityCode;
-                            CMContextFile ctxFile = Model.ReadContextFile(ofd.FileName, out compatibilityCode);
+                            string errorMessage;
+                            CMContextFile ctxFile = Model.ReadContextFile(ofd.FileName, out errorMessage);
                             if (ctxFile != null)
                             {
                                 RaiseWaitDialog(Resources.ADDING_CONTEXT_FILE);
@@ -696,10 +696,10 @@ namespace LicenseManager.VM
                             }
                             else
                             {
-                                if(string.IsNullOrEmpty(compatibilityCode))
+                                if(string.IsNullOrEmpty(errorMessage))
                                     MessageBox.Show(Resources.CONTAINER_IS_ALREADY_AVAILABLE, Resources.ERROR, MessageBoxButton.OK, MessageBoxImage.Error);
                                 else
-                                    MessageBox.Show(compatibilityCode, Resources.ERROR, MessageBoxButton.OK, MessageBoxImage.Error);
+                                    MessageBox.Show(errorMessage, Resources.ERROR, MessageBoxButton.OK, MessageBoxImage.Error);
                             }
                         }
                     }
@@ -835,24 +835,24 @@ namespace LicenseManager.VM
             {
                 Model.GetDongles();
 
-                List<ContainerVM> newConts = new List<ContainerVM>();
+                List<ContainerVM> removedContainers = new List<ContainerVM>();
                 foreach (ContainerVM cVM in _Containers)
                 {
                     if (Model.CMContainers.Any(x => x.Name == cVM.Name) == false)
-                        newConts.Add(cVM);
+                        removedContainers.Add(cVM);
                 }
-                foreach (ContainerVM container in newConts)
+                foreach (ContainerVM container in removedContainers)
                 {
                     _Containers.Remove(container);
                 }
 
-                List<ContainerVM> newTargets = new List<ContainerVM>();
+                List<ContainerVM> removedTargets = new List<ContainerVM>();
                 foreach (ContainerVM tVM in _Targets)
                 {
                     if (Model.CMContainers.Any(x => x.Name == tVM.Name) == false)
-                        newTargets.Add(tVM);
+                        removedTargets.Add(tVM);
                 }
-                foreach (ContainerVM target in newTargets)
+                foreach (ContainerVM target in removedTargets)
                 {
                     _Targets.Remove(target);
                 }
@@ -901,7 +901,7 @@ namespace LicenseManager.VM
             };
         }
 
-        private async Task LoadModelAsync(ICollectionView csvCont, ICollectionView csvActCodes, ICollectionView csvTargets)
+        private async Task LoadModelAsync(ICollectionView containersCollectionView, ICollectionView activationCodesCollectionView, ICollectionView targetsCollectionView)
         {
             LoadingActCodesCompleted = false;
             LoadingModelCompleted = false;
@@ -995,9 +995,9 @@ namespace LicenseManager.VM
             }
 
             //Move cursor of collection Containers to the first element. 
-            csvCont.MoveCurrentToFirst();
-            csvActCodes.MoveCurrentToFirst();
-            csvTargets.MoveCurrentToFirst();
+            containersCollectionView.MoveCurrentToFirst();
+            activationCodesCollectionView.MoveCurrentToFirst();
+            targetsCollectionView.MoveCurrentToFirst();
                        
             //Let the model load the dongles
             Task loadDonglesTask = Model.LoadDonglesAsync();
