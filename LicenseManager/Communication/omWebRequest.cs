@@ -197,18 +197,5 @@ namespace LicenseManager.Communication
                 return JsonReturnType.ServerFormatError;
             }
         }
-
-        public class JsonMessage
-        {
-            public JsonReturnMessage ReturnMessage;
-            public class JsonReturnMessage
-            {
-                public uint ReturnCode;
-                public string ErrorText;
-                public uint InternalErrorCode;
-                public string InternalErrorText;
-                public string Version;
-            }
-        }
     }
 }

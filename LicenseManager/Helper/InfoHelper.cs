@@ -58,7 +58,6 @@ namespace LicenseManager.Helper
                         // check if user is in admin group
                         // Basically just WindowsBuiltInRole.Administrator is checked, but the exceptions are good to catch
                         WindowsPrincipal principal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
-                        principal.IsInRole(WindowsBuiltInRole.Administrator);
                         isAdmin = principal.IsInRole(WindowsBuiltInRole.Administrator);
                     }
                     catch (UnauthorizedAccessException ex)

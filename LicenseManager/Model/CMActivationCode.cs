@@ -149,7 +149,7 @@ namespace LicenseManager.Model
 
                 foreach (CMProductLicense lic in licensesToActivate)
                 {
-                    lic.IsActivated = result == 0 ? true : false;
+                    lic.IsActivated = result == 0;
                 }
             }
             catch { }
