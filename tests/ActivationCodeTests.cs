@@ -11,7 +11,6 @@ namespace LicenseManager.Tests
     using LicenseManager.WIBU;
     using Microsoft.Win32;
     using Xunit;
-    using ActivateLicenseState = LicenseManager.WIBU.ActivateLicenseState;
 
     /// <summary>
     /// Activation codes: checked, activated and returned against the refusing gateway stand-in,
